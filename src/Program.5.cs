@@ -1,0 +1,292 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Websocket.Client;
+using Newtonsoft.Json;
+using RabbitMQ.Client;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using ChatSellerTokopediaCom;
+using Serilog;
+using Serilog.Extensions.Logging;
+using Microsoft.Extensions.Logging;
+using ChatManagerShared;
+
+namespace LorleTro
+{
+	public partial class Program
+	{
+		/// <summary>
+		/// Rebuilds the socket session from the current Account and Session: disposes any old
+		/// client, saves the session, creates Outbox/Inbox and the bot once, loads cookies, then
+		/// starts the client. Any exception is logged with the step counter so the failing stage
+		/// can be located.
+		/// </summary>
+		public static async Task Start()
+		{
+			int step = 0;
+
+			try
+			{
+				// The old client is stopped and disposed first so a restart never leaves two
+				// sockets receiving messages; failures here are ignored because the client is
+				// replaced anyway.
+				if (client != null)
+				{
+					// stop client webSocket
+					try
+					{
+						if (client.IsRunning)
+						{
+							await client.StopOrFail(WebSocketCloseStatus.NormalClosure, "Stopping");
+						}
+					}
+					catch (Exception) { }
+
+					// dispose client websocket
+					try
+					{
+						client.Dispose();
+					}
+					catch (Exception) { }
+
+					client = null;
+				}
+
+				Log.Logger = ChatM.GetSerilogsAgent("TokopediaCom", Account.Name);
+
+				step++;
+				ILoggerFactory factory = new SerilogLoggerFactory(Log.Logger);
+
+				var session = JsonConvert.DeserializeObject<TokopediaSession>(Session.data);
+
+				// save session to json file
+				try{
+					File.WriteAllText($"{ChatM.PathSessions}ChatSellerTokopediaCom-{Account.Id}.json", JsonConvert.SerializeObject(Session));
+				}catch(Exception ex0){
+					Log.Error("Error save session to json file, {0}", ex0.Message);
+				}
+
+				// Outbox and Inbox are created only on the first call and kept across restarts, so
+				// queued work survives a reconnect.
+				if (Outbox == null)
+				{
+					Outbox = new(Account, Session.IntervalMin, Session.IntervalMax);
+					Outbox.sendMessageText = SendMessageText;
+					Outbox.sendMessageImage = SendMessageImage;
+					Outbox.rabbitAccount = RabbitAccount;
+				}
+
+				if (Inbox == null)
+				{
+					Inbox = new(Account);
+					Inbox.sendMessage = sendMessage;
+					Inbox.rabbitAccountBOT = RabbitAccountBOT;
+				}
+
+				step++;
+                Log.Debug("|=======================|");
+                Log.Debug("|   CHAT Tokopedia.Com  |");
+                Log.Debug("|=======================|");
+
+				if (Account.BotActive == 1)
+				{
+					// Only the first Start builds the bot; later changes go through UpdateBot.
+					if (Bot2 == null)
+					{
+						Log.Debug("Init bot...");
+						Bot = new Chatbot(Account.BotName, Account.BotEngine, Account.BotEndpoint, Account.BotChannel, Account.BotUsername, Account.BotPassword, Account.BotOptions, Account.Channel);
+						var InitBot = await Bot.BotInit();
+						Bot2 = Bot;
+						Inbox.botProcess = Bot2.BotProcess;
+						if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
+					}
+				}
+
+				step++;
+				var logger = factory.CreateLogger<WebsocketClient>();
+
+				currentUserId = $"{session.UserId}";
+				Cookie = new CookieContainer();
+				var cookieString = session.Cookie;
+
+				cookieString.Split(";").ToList().ForEach(co =>
+				{
+					// These cookie names get the seller subdomain as their domain; every other
+					// cookie is scoped to the parent domain.
+					string[] removeId = new[] { "G_ENABLED_IDPS", "_ga", "tuid", "OptanonAlertBoxClosed", "_gid", "OptanonConsent" };
+					var detailcook = co.Split("=");
+					var SetCookie = new Cookie();
+					string key = detailcook[0].Trim();
+					if (key != "")
+					{
+						SetCookie.Path = "/";
+						SetCookie.Name = key;
+						// The value is everything after the first "=", so values that themselves
+						// contain "=" stay whole. A pair with no "=" makes Substring throw, which
+						// ends Start at this step.
+						SetCookie.Value = co.TrimStart().Substring(key.Length + 1);
+						if (removeId.Contains(SetCookie.Name))
+						{
+							SetCookie.Domain = ".seller.tokopedia.com";
+						}
+						else
+						{
+							SetCookie.Domain = ".tokopedia.com";
+						}
+
+						Cookie.Add(SetCookie);
+					}
+				});
+
+				Func<ClientWebSocket> clientFactory = () =>
+				{
+					var ws = new ClientWebSocket
+					{
+						Options =
+						{
+							KeepAliveInterval = TimeSpan.FromSeconds(5),
+							Cookies = Cookie
+						}
+					};
+
+					ws.Options.SetRequestHeader("Host", "chat.tokopedia.com");
+					ws.Options.SetRequestHeader("Origin", "https://seller.tokopedia.com");
+
+					return ws;
+				};
+
+				step++;
+				var url = new Uri(WsUrl);
+
+				step++;
+				// Built-in reconnection is off; drops are handled by the DisconnectionHappened
+				// handler below.
+				client = new WebsocketClient(url, logger, clientFactory)
+				{
+					Name = Account.Name,
+					IsReconnectionEnabled = false,
+					ReconnectTimeout = null,
+					LostReconnectTimeout = null,
+					ErrorReconnectTimeout = null
+				};
+
+				step++;
+				client.ReconnectionHappened.Subscribe(info =>
+				{
+					IsExpired = false;
+					SendChangeStatus(new ChatM.ObsalinAgent { IsReady = true, IsExpired = false });
+
+					IsConnected = true;
+					IsRunningReconnect = false;
+					Log.Information($"\u001B[92mConnected to Socket \u001B[97m");
+				});
+
+				step++;
+				client.DisconnectionHappened.Subscribe(info =>
+				{
+					IsExpired = true;
+					SendChangeStatus(new ChatM.ObsalinAgent { IsReady = true, IsExpired = true });
+					Log.Warning("\u001B[91mSocket Disconnected,\u001B[97m type: {type} {1}", info.Type, info.Exception?.Message);
+
+					// A stop requested by the user does not reconnect. The IsConnected check lets
+					// only the first drop start a reconnect loop, and any earlier loop is
+					// cancelled before a new token is made.
+					if (info.Type != DisconnectionType.ByUser)
+					{
+						if (IsConnected)
+						{
+							IsConnected = false;
+							StopReconnectWebsocketClient();
+							cancellationTokenSourceReconnnect = new CancellationTokenSource();
+							ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+						}
+					}
+
+				});
+
+				step++;
+				client.MessageReceived.Subscribe(msg =>
+				{
+					PesanMasuk(msg);
+				});
+
+				step++;
+				try
+				{
+					await client.StartOrFail();
+				}
+				catch (Exception ex0)
+				{
+					var message = ex0.Message;
+					SendChangeStatus(new ChatM.ObsalinAgent { IsReady = true, IsExpired = true });
+
+					// A failed start only triggers a reconnect when the socket was marked
+					// connected before, so a failed first start gets no retry from here.
+					if (IsConnected)
+					{
+						IsConnected = false;
+						Log.Error("Cant Start Websocket {0}", message);
+
+						StopReconnectWebsocketClient();
+						cancellationTokenSourceReconnnect = new CancellationTokenSource();
+						ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+					}
+				}
+
+				step++;
+				step++;
+				// Blocks for at most 10 seconds or until ExitEvent is signalled.
+				ExitEvent.WaitOne(10000);
+			}
+			catch (Exception ex)
+			{
+				var message = ex.Message;
+				Log.Error($"Start step {step}: {message}");
+				return;
+			}
+
+
+		}
+
+		#region OTHER_METHODS
+		/// <summary>
+		/// async void: the caller cannot await this or see its exceptions, so every failure is
+		/// logged here. Enabling the bot always builds a new Chatbot; disabling clears both bot
+		/// references.
+		/// </summary>
+		public static async void UpdateBot(Account account)
+		{
+			int step = 0;
+			try
+			{
+				Account = account;
+				step++;
+				if (Account.BotActive == 1)
+				{
+					Log.Debug("Init bot...");
+					Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
+					var InitBot = await Bot.BotInit();
+					Bot2 = Bot;
+					Inbox.botProcess = Bot2.BotProcess;
+					if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
+				}
+				else
+				{
+					Bot = null; Bot2 = null;
+					Log.Debug("Successfully deactivated bot");
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Error($"UpdateBot step {step}: {ex.Message}");
+			}
+		}
+
+		#endregion
+
+	}
+}

@@ -11,7 +11,7 @@ using Websocket.Client;
 using System.Text;
 using System.Web;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
     public partial class Program
     {

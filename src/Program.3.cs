@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
     public partial class Program
     {

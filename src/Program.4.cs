@@ -23,7 +23,7 @@ using System.Net.Security;
 using System.Net.Http.Headers;
 using System.Globalization;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
     public partial class Program
     {

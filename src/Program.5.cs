@@ -14,8 +14,9 @@ using Serilog;
 using Serilog.Extensions.Logging;
 using Microsoft.Extensions.Logging;
 using ChatManagerShared;
+using ChatManagerShared.Models.WebsocketAgent;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
 	public partial class Program
 	{
@@ -254,35 +255,62 @@ namespace LorleTro
 
 		#region OTHER_METHODS
 		/// <summary>
-		/// async void: the caller cannot await this or see its exceptions, so every failure is
-		/// logged here. Enabling the bot always builds a new Chatbot; disabling clears both bot
-		/// references.
+		/// Cancels a running reconnect loop, if there is one.
 		/// </summary>
-		public static async void UpdateBot(Account account)
+		public static void StopReconnectWebsocketClient()
 		{
-			int step = 0;
+			if (IsRunningReconnect)
+			{
+				cancellationTokenSourceReconnnect.Cancel();
+				IsRunningReconnect = false;
+			}
+		}
+
+		/// <summary>
+		/// Starts the chat socket again up to MaxReconnected times, TimeReconnected seconds apart. A
+		/// start that succeeds ends the loop through ReconnectionHappened; when the tries run out the
+		/// manager is told that the session has expired.
+		/// </summary>
+		public static async void ReconnectWebsocketClient(CancellationToken token)
+		{
+			int Step = 0;
 			try
 			{
-				Account = account;
-				step++;
-				if (Account.BotActive == 1)
+				IsRunningReconnect = true;
+				CountReconnected = 0;
+				while (IsRunningReconnect && CountReconnected < MaxReconnected)
 				{
-					Log.Debug("Init bot...");
-					Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
-					var InitBot = await Bot.BotInit();
-					Bot2 = Bot;
-					Inbox.botProcess = Bot2.BotProcess;
-					if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
+					Step = 1;
+					await Task.Delay(TimeSpan.FromSeconds(TimeReconnected), token);
+					CountReconnected++;
+					Log.Information($"Reconnecting {CountReconnected}/{MaxReconnected}...");
+					Step = 2;
+					try
+					{
+						// A start that failed leaves the client started, and only a reconnect tries again.
+						if (client.IsStarted)
+							await client.ReconnectOrFail();
+						else
+							await client.StartOrFail();
+					}
+					catch (Exception ex0)
+					{
+						Log.Warning("Reconnect {0} failed: {1}", CountReconnected, ex0.Message);
+					}
 				}
-				else
+
+				Step = 3;
+				if (IsRunningReconnect)
 				{
-					Bot = null; Bot2 = null;
-					Log.Debug("Successfully deactivated bot");
+					IsRunningReconnect = false;
+					Log.Error("Reconnect failed {0} times, session expired", CountReconnected);
+					clientAgent.Send(JsonConvert.SerializeObject(new MessageAgent { accountId = Account.Id, cmd = "SessionExpired" }));
 				}
 			}
+			catch (OperationCanceledException) { }
 			catch (Exception ex)
 			{
-				Log.Error($"UpdateBot step {step}: {ex.Message}");
+				Log.Error($"ReconnectWebsocketClient step {Step}: {ex.Message}");
 			}
 		}
 

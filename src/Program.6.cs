@@ -11,10 +11,171 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Websocket.Client;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
     public partial class Program
     {
+        /// <summary>
+        /// The folder called name at or above path, or null when there is none.
+        /// </summary>
+        public static string GetDirectoryPath(string path, string name)
+        {
+            for (var dir = new DirectoryInfo(path); dir != null; dir = dir.Parent)
+            {
+                if (dir.Name == name)
+                    return dir.FullName;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The chat's HTTP host: the host of WsUrl, over https for wss and http for ws.
+        /// </summary>
+        private static string ChatHost
+        {
+            get
+            {
+                var uri = new Uri(WsUrl);
+                return $"{(uri.Scheme == "wss" ? "https" : "http")}://{uri.Authority}/";
+            }
+        }
+
+        /// <summary>
+        /// An HTTP client for the chat host carrying the session's cookies.
+        /// </summary>
+        private static HttpClient ChatHttp()
+        {
+            var http = new HttpClient(new HttpClientHandler { CookieContainer = Cookie });
+            http.DefaultRequestHeaders.Referrer = new Uri("https://seller.tokopedia.com/chat");
+            return http;
+        }
+
+        /// <summary>
+        /// The buyer of the chat msgId as "Id", "Name" and "Image", or null when the chat host has no
+        /// answer.
+        /// </summary>
+        public static async Task<Dictionary<string, string>> GetExtIdAsync(long msgId, bool isSeller, Account account)
+        {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                using var http = ChatHttp();
+                var json = await http.GetStringAsync($"{ChatHost}tc/v1/info?msg_id={msgId}&is_seller={isSeller}");
+                Step = 2;
+                var user = JsonConvert.DeserializeObject<RsChat<TokopediaSessionUser>>(json)?.data;
+                if (user == null)
+                    return null;
+                return new Dictionary<string, string> { { "Id", $"{user.id}" }, { "Name", user.name }, { "Image", user.avatar } };
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"GetExtIdAsync step {Step}: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The conversation of this shop with a buyer (userId) or a shop (shopId), or null when there
+        /// is none.
+        /// </summary>
+        public static async Task<string> GetConversationIdAsync(long userId, long shopId)
+        {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                using var http = ChatHttp();
+                var json = await http.GetStringAsync($"{ChatHost}tc/v1/existing_chat?user_id={userId}&shop_id={shopId}");
+                Step = 2;
+                long msgId = JsonConvert.DeserializeObject<RsChat<TokopediaChatId>>(json)?.data?.msg_id ?? 0;
+                return msgId == 0 ? null : $"{msgId}";
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"GetConversationIdAsync step {Step}: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Sends a text to the conversation cvr on the chat socket and leaves the entry that the
+        /// chat's echo of it is matched with.
+        /// </summary>
+        public static void SendMessageText(long cvr, string text, long campaignId, long resultId, long processBy, string agent, long msgId, string name, string toId, string tags, bool lookup)
+        {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                ListPsnRbt.Add(new ListRabbit { IdTo = $"{cvr}", IdFrom = $"{Account.Id}", IdAgent = agent, IdPesan = msgId, dariCRM = true });
+                Step = 2;
+                var frame = new MessageData { Code = 103, Data = new Data { MessageId = cvr, Message = text, StartTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") } };
+                client.Send(JsonConvert.SerializeObject(frame));
+                Log.Debug($"Send text to {cvr}: {text}");
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"SendMessageText step {Step}: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Uploads the image at url to the chat host, then sends it with its caption to the
+        /// conversation cvr on the chat socket.
+        /// </summary>
+        public static async Task SendMessageImage(long cvr, string url, string caption, long campaignId, long resultId, long processBy, string agent, long msgId)
+        {
+            int Step = 0;
+            try
+            {
+                Step = 1;
+                using var http = ChatHttp();
+                byte[] image = await http.GetByteArrayAsync(url);
+                Step = 2;
+                var form = new MultipartFormDataContent();
+                form.Add(new ByteArrayContent(image), "file", Path.GetFileName(new Uri(url).LocalPath));
+                var response = await http.PostAsync($"{ChatHost}tc/v1/upload_secure", form);
+                var upload = JsonConvert.DeserializeObject<TokopediaRsUploadImage>(await response.Content.ReadAsStringAsync());
+                Step = 3;
+                if (upload?.success != 1)
+                    throw new InvalidOperationException($"upload of {url} failed: {upload?.status}");
+                ListPsnRbt.Add(new ListRabbit { IdTo = $"{cvr}", IdFrom = $"{Account.Id}", IdAgent = agent, IdPesan = msgId, dariCRM = true });
+                Step = 4;
+                var frame = new FileMessage { Code = 103, Data = new FileData { AttachmentType = 2, FilePath = upload.data.url_image, Message = caption, MessageId = cvr, StartTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") } };
+                client.Send(JsonConvert.SerializeObject(frame));
+                Log.Debug($"Send image to {cvr}: {upload.data.url_image}");
+            }
+            catch (Exception ex)
+            {
+                Log.Error($"SendMessageImage step {Step}: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Sends one answer of the chatbot to the conversation cvrId: an image by its url, anything
+        /// else as text.
+        /// </summary>
+        public static async Task sendMessage(string cvrId, string type, string content)
+        {
+            if (type == "image")
+                await SendMessageImage(long.Parse(cvrId), content, "", 0, 0, Account.Id, "0", 0);
+            else
+                SendMessageText(long.Parse(cvrId), content, 0, 0, Account.Id, "0", 0, null, null, null, false);
+        }
+    }
+
+    /// <summary>
+    /// Envelope of the chat host's HTTP answers.
+    /// </summary>
+    public class RsChat<T>
+    {
+        public T data { get; set; }
+    }
+
+    public class TokopediaChatId
+    {
+        public long msg_id { get; set; }
     }
 
     public class TokopediaChatLogin

@@ -14,7 +14,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Websocket.Client;
 
-namespace LorleTro
+namespace ChatSellerTokopediaCom
 {
     public partial class Program
     {
@@ -29,6 +29,10 @@ namespace LorleTro
 
         private static async Task Main(string[] args)
         {
+            // The chat socket (and the chat host's HTTP calls) can be pointed at another address,
+            // a stand-in on this machine, with TOKOPEDIA_CHAT_WS_URL.
+            WsUrl = Environment.GetEnvironmentVariable("TOKOPEDIA_CHAT_WS_URL") ?? WsUrl;
+
             // Under a debugger the three arguments are built from a saved session file, because
             // the agent is normally started with them on the command line.
             if (Debugger.IsAttached)
@@ -478,6 +482,9 @@ namespace LorleTro
         /// <summary>
         /// Copies bot settings onto the current account. A sample account whose DeleteBlock is
         /// false needs a full restart; otherwise only the listed flags are copied and work goes on.
+        /// async void: the caller cannot await this or see its exceptions, so every failure is
+        /// logged here. Enabling the bot always builds a new Chatbot; disabling clears both bot
+        /// references.
         /// </summary>
         public static async void UpdateBot(Account account)
         {
@@ -513,6 +520,25 @@ namespace LorleTro
 
                 if (Account.OrderListeningInterval != account.OrderListeningInterval)
                     Account.OrderListeningInterval = account.OrderListeningInterval;
+
+                if (Account.BotActive != account.BotActive)
+                    Account.BotActive = account.BotActive;
+
+                Step = 2;
+                if (Account.BotActive == 1)
+                {
+                    Log.Debug("Init bot...");
+                    Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
+                    var InitBot = await Bot.BotInit();
+                    Bot2 = Bot;
+                    Inbox.botProcess = Bot2.BotProcess;
+                    if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
+                }
+                else
+                {
+                    Bot = null; Bot2 = null;
+                    Log.Debug("Successfully deactivated bot");
+                }
 
                 // The restart happens after the fields are copied, so Start sees the new settings.
                 if (restart)

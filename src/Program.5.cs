@@ -287,11 +287,10 @@ namespace ChatSellerTokopediaCom
 					Step = 2;
 					try
 					{
-						// A start that failed leaves the client started, and only a reconnect tries again.
+						// A start that failed leaves the client started, so it is stopped before the next one.
 						if (client.IsStarted)
-							await client.ReconnectOrFail();
-						else
-							await client.StartOrFail();
+							await client.Stop(WebSocketCloseStatus.NormalClosure, "Reconnecting");
+						await client.StartOrFail();
 					}
 					catch (Exception ex0)
 					{

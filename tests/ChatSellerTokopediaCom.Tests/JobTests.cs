@@ -260,14 +260,29 @@ namespace ChatSellerTokopediaCom.Tests
             using var s = new StandIn();
             s.StartAgent(s.Account(2013));
 
+            // The first try, 15 seconds on, is refused; the second gets through.
+            s.Post("chat/refuse/20");
             s.Post("chat/close");
             s.WaitFor(s.StubLines, l => l.Contains("\"IsExpired\\\":true"));
-            s.WaitForAll(s.StubLines, l => l.StartsWith("chat: agent connected"), 2, seconds: 30);
-            Assert.Equal(2, s.StubLines.ToList().Count(l => l.Contains("\"IsExpired\\\":false")));
-            s.WaitFor(s.AgentLines, l => l.Contains("Reconnecting 1/3"));
+            s.WaitForAll(s.StubLines, l => l.StartsWith("chat: agent connected"), 2, seconds: 45);
+            Assert.Single(s.StubLines.ToList(), l => l == "chat: connection refused");
+            s.WaitForAll(s.StubLines, l => l.Contains("\"IsExpired\\\":false"), 2);
+            s.WaitFor(s.AgentLines, l => l.Contains("Reconnecting 2/3"));
 
             s.Stub.Kill(true);
             Assert.True(s.Agent.WaitForExit(15000));
+        }
+
+        [Fact]
+        public void ChatSocketRefused_TriesRunOut_ManagerToldSessionExpired()
+        {
+            using var s = new StandIn();
+            s.StartAgent(s.Account(2014));
+
+            s.Post("chat/refuse/120");
+            s.Post("chat/close");
+            s.WaitFor(s.StubLines, l => l == "manager< {\"accountId\":2014,\"cmd\":\"SessionExpired\",\"data\":null}", seconds: 60);
+            Assert.Equal(3, s.StubLines.ToList().Count(l => l == "chat: connection refused"));
         }
 
         [Fact]

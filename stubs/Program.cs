@@ -28,10 +28,11 @@ var files = new ConcurrentDictionary<string, byte[]>();
 foreach (var f in Directory.GetFiles(Path.Combine(here, "files")))
     files[Path.GetFileName(f)] = File.ReadAllBytes(f);
 var sendLock = new SemaphoreSlim(1);
+var printLock = new object();
 
 void Print(string prefix, string text)
 {
-    lock (files) Console.WriteLine($"{prefix} {text}");
+    lock (printLock) Console.WriteLine($"{prefix} {text}");
 }
 
 async Task Send(WebSocket ws, string text)

@@ -118,6 +118,7 @@ namespace ChatSellerTokopediaCom
                                     request.CookieContainer = Cookie;
                                     request.Referer = "https://seller.tokopedia.com/chat";
                                     request.Headers.Add("Accept-Encoding", "gzip, deflate, br");
+                                    request.AutomaticDecompression = DecompressionMethods.All;
                                     request.Host = "chat.tokopedia.com";
 
                                     using (HttpWebResponse lxResponse = (HttpWebResponse)request.GetResponse())

@@ -268,9 +268,8 @@ namespace ChatSellerTokopediaCom
                 // account has the bot switched on.
                 if (Bot != null && account.BotActive == 1)
                 {
-                    // The condition is true for every Body value, since a value cannot be both
-                    // null and "", so LstDetail.Body is always the value passed.
-                    Inbox.AddMessage(cvrId, rabbitMsg.SenderName, LstDetail.Body != null || LstDetail.Body != "" ? LstDetail.Body : LstData.Body, "text");
+                    // An empty or missing Body falls back to LstData.Body.
+                    Inbox.AddMessage(cvrId, rabbitMsg.SenderName, LstDetail.Body != null && LstDetail.Body != "" ? LstDetail.Body : LstData.Body, "text");
                 }
 
                 Step = 99;

@@ -225,9 +225,9 @@ namespace ChatSellerTokopediaCom
 					var message = ex0.Message;
 					SendChangeStatus(new ChatM.ObsalinAgent { IsReady = true, IsExpired = true });
 
-					// A failed start only triggers a reconnect when the socket was marked
-					// connected before, so a failed first start gets no retry from here.
-					if (IsConnected)
+					// A failed start triggers a reconnect here unless the disconnection handler
+					// has already started one.
+					if (IsConnected || !IsRunningReconnect)
 					{
 						IsConnected = false;
 						Log.Error("Cant Start Websocket {0}", message);

@@ -60,8 +60,8 @@ namespace ChatSellerTokopediaCom
                                 {
                                     string jsonString = System.IO.File.ReadAllText(file);
                                     ChatSessions cSession = JsonConvert.DeserializeObject<ChatSessions>(jsonString);
-                                    listSession.Add(cSession);
                                     Console.WriteLine($"{index}. {cSession.account.Id}-{cSession.account.Name}");
+                                    listSession.Add(cSession);
                                     index += 1;
                                 }
                                 catch (Exception ex)

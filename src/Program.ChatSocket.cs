@@ -96,13 +96,13 @@ namespace ChatSellerTokopediaCom
 				if (Account.BotActive == 1)
 				{
 					// Only the first Start builds the bot; later changes go through UpdateBot.
-					if (Bot2 == null)
+					if (ActiveBot == null)
 					{
 						Log.Debug("Init bot...");
 						Bot = new Chatbot(Account.BotName, Account.BotEngine, Account.BotEndpoint, Account.BotChannel, Account.BotUsername, Account.BotPassword, Account.BotOptions, Account.Channel);
 						var InitBot = await Bot.BotInit();
-						Bot2 = Bot;
-						Inbox.botProcess = Bot2.BotProcess;
+						ActiveBot = Bot;
+						Inbox.botProcess = ActiveBot.BotProcess;
 						if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
 					}
 				}
@@ -118,7 +118,7 @@ namespace ChatSellerTokopediaCom
 				{
 					// These cookie names get the seller subdomain as their domain; every other
 					// cookie is scoped to the parent domain.
-					string[] removeId = new[] { "G_ENABLED_IDPS", "_ga", "tuid", "OptanonAlertBoxClosed", "_gid", "OptanonConsent" };
+					string[] sellerCookieNames = new[] { "G_ENABLED_IDPS", "_ga", "tuid", "OptanonAlertBoxClosed", "_gid", "OptanonConsent" };
 					var detailcook = co.Split("=");
 					var SetCookie = new Cookie();
 					string key = detailcook[0].Trim();
@@ -130,7 +130,7 @@ namespace ChatSellerTokopediaCom
 						// contain "=" stay whole. A pair with no "=" makes Substring throw, which
 						// ends Start at this step.
 						SetCookie.Value = co.TrimStart().Substring(key.Length + 1);
-						if (removeId.Contains(SetCookie.Name))
+						if (sellerCookieNames.Contains(SetCookie.Name))
 						{
 							SetCookie.Domain = ".seller.tokopedia.com";
 						}
@@ -202,8 +202,8 @@ namespace ChatSellerTokopediaCom
 						{
 							IsConnected = false;
 							StopReconnectWebsocketClient();
-							cancellationTokenSourceReconnnect = new CancellationTokenSource();
-							ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+							cancellationTokenSourceReconnect = new CancellationTokenSource();
+							ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
 						}
 					}
 
@@ -233,8 +233,8 @@ namespace ChatSellerTokopediaCom
 						Log.Error("Cant Start Websocket {0}", message);
 
 						StopReconnectWebsocketClient();
-						cancellationTokenSourceReconnnect = new CancellationTokenSource();
-						ReconnectWebsocketClient(cancellationTokenSourceReconnnect.Token);
+						cancellationTokenSourceReconnect = new CancellationTokenSource();
+						ReconnectWebsocketClient(cancellationTokenSourceReconnect.Token);
 					}
 				}
 
@@ -261,7 +261,7 @@ namespace ChatSellerTokopediaCom
 		{
 			if (IsRunningReconnect)
 			{
-				cancellationTokenSourceReconnnect.Cancel();
+				cancellationTokenSourceReconnect.Cancel();
 				IsRunningReconnect = false;
 			}
 		}

@@ -308,10 +308,10 @@ namespace ChatSellerTokopediaCom
                         // sender itself; that marker triggers the lookup of the real counterpart
                         // below.
                         string Receiver = (string)(JsonMsgData.to_uid == Sender ? "0" : JsonMsgData.to_uid);
-                        dynamic message1 = JsonMsgData.message;
-                        string pesan = message1.original_reply;
-                        string timestamp_unix = message1.timestamp_unix;
-                        string timestamp_unix_nano = message1.timestamp_unix_nano;
+                        dynamic JsonMsgMessage = JsonMsgData.message;
+                        string pesan = JsonMsgMessage.original_reply;
+                        string timestamp_unix = JsonMsgMessage.timestamp_unix;
+                        string timestamp_unix_nano = JsonMsgMessage.timestamp_unix_nano;
 
                         // original_reply arrives HTML-encoded; decoding it turns, for example,
                         // "&amp;" into "&" before forwarding.

@@ -30,7 +30,7 @@ namespace ChatSellerTokopediaCom
         public static int ToolId = 1562;
         public static TokopediaOutbox Outbox = null;
         public static Chatbot Bot = null;
-        public static Chatbot Bot2 = null;
+        public static Chatbot ActiveBot = null;
         public static AxInbox Inbox = null;
         public static ChatSessions Session = new ChatSessions();
         public static readonly ManualResetEvent ExitEvent = new ManualResetEvent(false);
@@ -697,6 +697,6 @@ namespace ChatSellerTokopediaCom
         private static bool IsRunningReconnect = false;
 
         private static bool IsConnected = true;
-        private static CancellationTokenSource cancellationTokenSourceReconnnect = new CancellationTokenSource();
+        private static CancellationTokenSource cancellationTokenSourceReconnect = new CancellationTokenSource();
     }
 }

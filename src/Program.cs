@@ -149,11 +149,11 @@ namespace ChatSellerTokopediaCom
             Dictionary<string, object> data = new Dictionary<string, object>();
             data.Add("agent", JsonConvert.SerializeObject(agent));
 
-            MessageAgent mgsAgent = new MessageAgent();
-            mgsAgent.accountId = Account.Id;
-            mgsAgent.cmd = "changeStatus";
-            mgsAgent.data = data;
-            clientAgent.Send(JsonConvert.SerializeObject(mgsAgent));
+            MessageAgent msgAgent = new MessageAgent();
+            msgAgent.accountId = Account.Id;
+            msgAgent.cmd = "changeStatus";
+            msgAgent.data = data;
+            clientAgent.Send(JsonConvert.SerializeObject(msgAgent));
         }
 
         public static async Task StartWebsocketAgent(int port)
@@ -251,13 +251,11 @@ namespace ChatSellerTokopediaCom
         /// loosely typed value from the message (for example a JObject) turns into the field's real
         /// type. A missing type or field is only reported and skipped.
         /// </summary>
-        static void SetStaticField(Type className, string fieldName, object value)
+        static void SetStaticField(Type type, string fieldName, object value)
         {
-            Type type = className;
-
             if (type == null)
             {
-                Console.WriteLine($"Class '{className}' not found.");
+                Console.WriteLine($"Class '{type}' not found.");
                 return;
             }
 
@@ -266,7 +264,7 @@ namespace ChatSellerTokopediaCom
 
             if (fieldInfo == null)
             {
-                Console.WriteLine($"Field '{fieldName}' not found in class '{className}'.");
+                Console.WriteLine($"Field '{fieldName}' not found in class '{type}'.");
                 return;
             }
 
@@ -282,7 +280,7 @@ namespace ChatSellerTokopediaCom
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error setting value for field '{fieldName}' in class '{className}': {ex.Message}");
+                Console.WriteLine($"Error setting value for field '{fieldName}' in class '{type}': {ex.Message}");
             }
         }
 
@@ -314,8 +312,8 @@ namespace ChatSellerTokopediaCom
                                     }
                                     else if (key == "ApiSession")
                                     {
-                                        string x = JsonConvert.SerializeObject(msgAgent.data[key]);
-                                        Dictionary<string, object> dicAS = JsonConvert.DeserializeObject<Dictionary<string, object>>(x);
+                                        string apiSessionJson = JsonConvert.SerializeObject(msgAgent.data[key]);
+                                        Dictionary<string, object> dicAS = JsonConvert.DeserializeObject<Dictionary<string, object>>(apiSessionJson);
                                         dicAS.Keys.ToList().ForEach(keyAS => {
 
                                             // Null values are skipped, so the ApiSession keeps
@@ -336,10 +334,10 @@ namespace ChatSellerTokopediaCom
                                                     case "cvanaName": ChatM.ApiSession.cvanaName = (string)dicAS[keyAS]; break;
                                                     case "cvanaValue": ChatM.ApiSession.cvanaValue = (string)dicAS[keyAS]; break;
                                                     case "ResponseCookie":
-                                                        string y = JsonConvert.SerializeObject(dicAS[keyAS]);
+                                                        string cookieJson = JsonConvert.SerializeObject(dicAS[keyAS]);
                                                         // The cookie list goes through its own JSON round
                                                         // trip to become typed Cookie objects.
-                                                        ChatM.ApiSession.ResponseCookie = JsonConvert.DeserializeObject<List<Cookie>>(y);
+                                                        ChatM.ApiSession.ResponseCookie = JsonConvert.DeserializeObject<List<Cookie>>(cookieJson);
                                                         break;
                                                 }
                                             }
@@ -530,13 +528,13 @@ namespace ChatSellerTokopediaCom
                     Log.Debug("Init bot...");
                     Bot = new Chatbot(account.BotName, account.BotEngine, account.BotEndpoint, account.BotChannel, account.BotUsername, account.BotPassword, account.BotOptions, account.Channel);
                     var InitBot = await Bot.BotInit();
-                    Bot2 = Bot;
-                    Inbox.botProcess = Bot2.BotProcess;
+                    ActiveBot = Bot;
+                    Inbox.botProcess = ActiveBot.BotProcess;
                     if (InitBot.IsError) Log.Error("{0}", InitBot.ErrMsg); else Log.Debug("{0}", InitBot.Output);
                 }
                 else
                 {
-                    Bot = null; Bot2 = null;
+                    Bot = null; ActiveBot = null;
                     Log.Debug("Successfully deactivated bot");
                 }
 

@@ -112,9 +112,8 @@ namespace ChatSellerTokopediaCom
 
 				currentUserId = $"{session.UserId}";
 				Cookie = new CookieContainer();
-				var cookieString = session.Cookie;
 
-				cookieString.Split(";").ToList().ForEach(co =>
+				session.Cookie.Split(";").ToList().ForEach(co =>
 				{
 					// These cookie names get the seller subdomain as their domain; every other
 					// cookie is scoped to the parent domain.
@@ -222,7 +221,6 @@ namespace ChatSellerTokopediaCom
 				}
 				catch (Exception ex0)
 				{
-					var message = ex0.Message;
 					SendChangeStatus(new ChatM.ObsalinAgent { IsReady = true, IsExpired = true });
 
 					// A failed start triggers a reconnect here unless the disconnection handler
@@ -230,7 +228,7 @@ namespace ChatSellerTokopediaCom
 					if (IsConnected || !IsRunningReconnect)
 					{
 						IsConnected = false;
-						Log.Error("Cant Start Websocket {0}", message);
+						Log.Error("Cant Start Websocket {0}", ex0.Message);
 
 						StopReconnectWebsocketClient();
 						cancellationTokenSourceReconnect = new CancellationTokenSource();
@@ -245,8 +243,7 @@ namespace ChatSellerTokopediaCom
 			}
 			catch (Exception ex)
 			{
-				var message = ex.Message;
-				Log.Error($"Start step {step}: {message}");
+				Log.Error($"Start step {step}: {ex.Message}");
 				return;
 			}
 

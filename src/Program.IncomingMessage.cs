@@ -23,7 +23,7 @@ namespace ChatSellerTokopediaCom
         private static async void PesanMasuk(ResponseMessage message)
         {
             // Step is bumped as parsing advances so the error log shows how far a bad frame got: 1
-            // received, 2 parsed, 3 code 103 data read, 4 key built, 5 routing, 6 buyer-to-shop
+            // received, 2 parsed, 3 code 103 data read, 4 text decoded, 5 routing, 6 buyer-to-shop
             // branch.
             int Step = 0;
             try
@@ -69,8 +69,6 @@ namespace ChatSellerTokopediaCom
                                 // last match wins: an invoice beats a sticker, a sticker beats a
                                 // product, a product beats an image.
                                 string tipe = "text";
-                            FileStream fs = null;
-                            string fs64 = "";
                             string mimetype = "";
                             string invoiceMsg = "";
 
@@ -90,8 +88,6 @@ namespace ChatSellerTokopediaCom
                             JObject Jattributes = attachment.attributes;
 
                                 bool tipeGambar = Jattributes.ContainsKey("image_url_secure");
-
-                                bool tipeGambar1 = Jattributes.ContainsKey("image_url");
 
                                 // Only image_url_secure is downloaded, so the ternary inside
                                 // always takes the secure branch. A plain image_url is handled
@@ -157,7 +153,7 @@ namespace ChatSellerTokopediaCom
                                 // secure download with a Filename/OriginalName/FileSize object
                                 // pointing straight at the marketplace URL. That is the same shape
                                 // that is read back later as url.Filename.
-                                if (tipeGambar1)
+                                if (Jattributes.ContainsKey("image_url"))
                                 {
                                         tipe = "gambar";
                                         var ImgContact = new Dictionary<string, object>();
@@ -255,8 +251,7 @@ namespace ChatSellerTokopediaCom
 
                             // Same mapping as the data-level invoice above, read from the
                             // attachment attributes instead.
-                            bool tipeOrder1 = Jattributes.ContainsKey("invoice_link");
-                            if (tipeOrder1)
+                            if (Jattributes.ContainsKey("invoice_link"))
                             {
                                 tipe = "order";
                                 var invoiceObj = attributes.invoice_link.attributes;
@@ -318,17 +313,11 @@ namespace ChatSellerTokopediaCom
                         pesan = HttpUtility.HtmlDecode(pesan);
 
                         Step = 4;
-                        // Composite key Sender-Receiver-msg_id-timestamp; it is built here but not
-                        // used further in this method.
-                        string YangDicari = $"{Sender}-{Receiver}-{msg_id}-{timestamp_unix}";
-
-                        // pesanAda stays null, so the pesanAda == null tests below always pass.
-                        string? pesanAda = null;
                         string? toName = null;
                         Step = 5;
                         // Outgoing branch: the logged-in account sent the message, from a non-User
                         // role.
-                        if (pesanAda == null && Sender == currentUserId && Role != "User")
+                        if (Sender == currentUserId && Role != "User")
                         {
                             // sender adalah obsalin
                             if (Receiver == "0")
@@ -530,7 +519,7 @@ namespace ChatSellerTokopediaCom
 
 
                         }
-                        else if (pesanAda == null && Receiver == currentUserId && Role == "User")
+                        else if (Receiver == currentUserId && Role == "User")
                         {
                                 // dari user ke toko
                             Step = 6;

@@ -28,13 +28,6 @@ namespace ChatSellerTokopediaCom
             int Step = 0;
             try
             {
-                Step = 1;
-                List<RabbitMsg> LstDihapus = new List<RabbitMsg>();
-
-                Step = 2;
-                RabbitMsg backupMsg = msg;
-                RabbitMsg objMsg = msg;
-
                 Step = 3;
                 Campaign campaign = msg.Data;
                 CampaignResult campaignResult = msg.Detail;
@@ -113,12 +106,12 @@ namespace ChatSellerTokopediaCom
                     // assumes ToId is numeric even when CvrId was supplied.
                     if (msg.Source == "Campaign")
                         Outbox.AddMessage(Kontak, Messages, LstFiles, false, long.Parse(msg.ToId), campaign.Id, campaignResult.Id, campaignResult.ProcessBy);
-                    else if (objMsg.Source == "BotpressCloud")
+                    else if (msg.Source == "BotpressCloud")
                     {
                         // For bot messages the webhook JSON sits in Data.Body. The payload is read
                         // dynamically, so a missing member yields null or throws at runtime,
                         // depending on how the payload is represented.
-                        var resBot = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(objMsg.Data.Body);
+                        var resBot = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(msg.Data.Body);
                         if (resBot != null)
                         {
                             dynamic payload = resBot.payload;
@@ -212,7 +205,7 @@ namespace ChatSellerTokopediaCom
                                             // at zoom 20. The address must be present but is not
                                             // included in the text.
                                             string cLoc = "https://maps.google.com/maps?q={0},{1}&z=20";
-                                            string loc = string.Format(cLoc, (object)payload.latitude.ToString(), (object)payload.longitude.ToString());
+                                            string loc = string.Format(cLoc, payload.latitude.ToString(), payload.longitude.ToString());
 
                                             SendMessageText(long.Parse(objKontak.Id), $"{akunBot.BotName}: " + loc, 0, 0, campaignResult.ProcessBy, msg.Detail.Note == null ? "0" : msg.Detail.Note, 0, msg.Data.Name, msg.ToId, msg.Data.Tags, msg.Data.DataLookupBy == "1" ? true : false);
                                         }

@@ -531,8 +531,7 @@ namespace ChatSellerTokopediaCom
                 }
 
                 Step = 99;
-                var fnlMsg = JsonConvert.SerializeObject(rabbitMsg);
-                rabbit.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, fnlMsg);
+                rabbit.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(rabbitMsg));
             }
             catch (Exception ex)
             {

@@ -174,7 +174,7 @@ namespace ChatSellerTokopediaCom
                 // container attaches it.
                 Func<ClientWebSocket> factory = new Func<ClientWebSocket>(() =>
                 {
-                    var c = new ClientWebSocket
+                    return new ClientWebSocket
                     {
                         Options =
                         {
@@ -182,7 +182,6 @@ namespace ChatSellerTokopediaCom
                             Cookies = cookieAgent
                         }
                     };
-                    return c;
                 });
                 clientAgent = new WebsocketClient(url, factory);
                 {
@@ -407,11 +406,9 @@ namespace ChatSellerTokopediaCom
                             {
                                 if (msgAgent.data.ContainsKey("account"))
                                 {
-                                    var New_Acc = JsonConvert.DeserializeObject<Account>((string)msgAgent.data["account"]);
-
                                     // The account is replaced entirely, with no restart; later
                                     // commands are matched against the new Id.
-                                    Account = New_Acc;
+                                    Account = JsonConvert.DeserializeObject<Account>((string)msgAgent.data["account"]);
                                 }
                             }
                             break;
@@ -421,8 +418,7 @@ namespace ChatSellerTokopediaCom
                             {
                                 if (msgAgent.data.ContainsKey("account"))
                                 {
-                                    var New_Acc = JsonConvert.DeserializeObject<Account>((string)msgAgent.data["account"]);
-                                    UpdateBot(New_Acc);
+                                    UpdateBot(JsonConvert.DeserializeObject<Account>((string)msgAgent.data["account"]));
                                 }
                             }
                             break;

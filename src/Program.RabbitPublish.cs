@@ -174,7 +174,7 @@ namespace ChatSellerTokopediaCom
                     LstData.Status = 0;
                     LstData.Start = DateTime.Now.ToUniversalTime();
                     LstData.End = DateTime.Now.ToUniversalTime();
-                    LstData.ChannelId = 1562;
+                    LstData.ChannelId = ToolId;
                     LstData.ChannelNm = "Tokopedia.com";
                     LstData.AccountIds = "0";
                     LstData.ListIds = "0";
@@ -228,9 +228,9 @@ namespace ChatSellerTokopediaCom
                     LstDetail.Tags = "";
                     LstDetail.IsRead = 0;
                     LstDetail.ReadDate = null;
-                    LstDetail.Created = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Created = DateTime.Now.ToUniversalTime();
                     LstDetail.Sent = null;
-                    LstDetail.Up = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Up = DateTime.Now.ToUniversalTime();
                     LstDetail.ProcessBy = account.Id;
                     LstDetail.Note = null;
                     Step = 8;
@@ -255,7 +255,7 @@ namespace ChatSellerTokopediaCom
                     rabbitMsg.ToName = "";
                     rabbitMsg.Data = LstData;
                     rabbitMsg.Detail = LstDetail;
-                    rabbitMsg.Created = DateTime.Now.ToUniversalTime(); ;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
                     rabbitMsg.Contact = LstContact;
                 }
                 catch (Exception ex)
@@ -320,7 +320,7 @@ namespace ChatSellerTokopediaCom
                     LstData.Status = 0;
                     LstData.Start = DateTime.Now.ToUniversalTime();
                     LstData.End = DateTime.Now.ToUniversalTime();
-                    LstData.ChannelId = 1562;
+                    LstData.ChannelId = ToolId;
                     LstData.ChannelNm = "Tokopedia.com";
                     LstData.AccountIds = "0";
                     LstData.ListIds = "0";
@@ -363,9 +363,9 @@ namespace ChatSellerTokopediaCom
                     LstDetail.Tags = "";
                     LstDetail.IsRead = 0;
                     LstDetail.ReadDate = null;
-                    LstDetail.Created = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Created = DateTime.Now.ToUniversalTime();
                     LstDetail.Sent = null;
-                    LstDetail.Up = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Up = DateTime.Now.ToUniversalTime();
                     LstDetail.ProcessBy = account.Id;
                     LstDetail.Note ="0";
                     Step = 8;
@@ -390,7 +390,7 @@ namespace ChatSellerTokopediaCom
                     rabbitMsg.Data = LstData;
                     rabbitMsg.Detail = LstDetail;
                     rabbitMsg.Contact = LstContact;
-                    rabbitMsg.Created = DateTime.Now.ToUniversalTime(); ;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
                 }
                 catch (Exception ex)
                 {
@@ -448,7 +448,7 @@ namespace ChatSellerTokopediaCom
                     LstData.Status = 0;
                     LstData.Start = DateTime.Now.ToUniversalTime();
                     LstData.End = DateTime.Now.ToUniversalTime();
-                    LstData.ChannelId = 1562;
+                    LstData.ChannelId = ToolId;
                     LstData.ChannelNm = from_user_name;
                     LstData.AccountIds = "0";
                     LstData.ListIds = "0";
@@ -491,9 +491,9 @@ namespace ChatSellerTokopediaCom
                     LstDetail.Tags = "";
                     LstDetail.IsRead = 0;
                     LstDetail.ReadDate = null;
-                    LstDetail.Created = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Created = DateTime.Now.ToUniversalTime();
                     LstDetail.Sent = null;
-                    LstDetail.Up = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Up = DateTime.Now.ToUniversalTime();
                     LstDetail.ProcessBy = account.Id;
                     // AgentId values "00" and "" both mean no agent and are sent as a null Note.
                     LstDetail.Note = AgentId == "00" ? null : AgentId == "" ? null : AgentId;
@@ -577,7 +577,7 @@ namespace ChatSellerTokopediaCom
                     LstData.Status = 0;
                     LstData.Start = DateTime.Now.ToUniversalTime();
                     LstData.End = DateTime.Now.ToUniversalTime();
-                    LstData.ChannelId = 1562;
+                    LstData.ChannelId = ToolId;
                     LstData.ChannelNm = "Tokopedia.com";
                     LstData.AccountIds = "0";
                     LstData.ListIds = "0";
@@ -604,9 +604,9 @@ namespace ChatSellerTokopediaCom
                     LstDetail.Tags = "";
                     LstDetail.IsRead = 0;
                     LstDetail.ReadDate = null;
-                    LstDetail.Created = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Created = DateTime.Now.ToUniversalTime();
                     LstDetail.Sent = null;
-                    LstDetail.Up = DateTime.Now.ToUniversalTime(); ;
+                    LstDetail.Up = DateTime.Now.ToUniversalTime();
                     LstDetail.ProcessBy = accountId;
                     LstDetail.Note = null;
                     Step = 8;

@@ -6,10 +6,10 @@ using Xunit;
 namespace ChatSellerTokopediaCom.Tests
 {
     /// <summary>
-    /// One test a job of the agent, each through the running agent against the stand-in. The seller
+    /// Tests of the agent, each through the running agent against the stand-in. The seller
     /// of the sample session is user 555; buyer 777 (Budi) writes in conversation 9001.
     /// </summary>
-    public class JobTests
+    public class AgentTests
     {
         private static JObject BuyerText(string text, string nano, Action<JObject> fill = null) =>
             StandIn.Frame(9001, "777", "555", "User", text, nano, fill);
